@@ -165,7 +165,7 @@ public sealed class CleanPlanner
             case RuleAction.LeaveAlone:
                 build.Skip(file.FullName, why);
                 return;
-            case RuleAction.Quarantine:
+            case RuleAction.MoveToQuarantine:
                 build.Add(QuarantineAction(file, ActionReason.Rule, why));
                 return;
         }

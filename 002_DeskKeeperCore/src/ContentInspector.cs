@@ -290,7 +290,7 @@ public static class DeskKeeperPaths
         get
         {
             // FOLDERID_Downloads, from the Known Folders API.
-            if (SHGetKnownFolderPath(new Guid("374DE290-123F-4565-9164-39C4925E467B"), 0, nint.Zero, out var path) == 0
+            if (OperatingSystem.IsWindows() && SHGetKnownFolderPath(new Guid("374DE290-123F-4565-9164-39C4925E467B"), 0, nint.Zero, out var path) == 0
                 && !string.IsNullOrEmpty(path)) return path;
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         }

@@ -7,4 +7,4 @@ namespace DeskKeeper.Core;
 /// <summary>
 /// Extracted text of one file with its matched kind; equality compares both values.
 /// </summary>
-public sealed record FileContent(string Text, DocumentKindMatch Kind);
+public sealed record FileContent(string Text, DocumentKindMatch? Kind);
