@@ -241,7 +241,7 @@ public sealed class MainViewModel : ObservableObject
 
     public string PreviewSummary { get => _previewSummary; private set => SetProperty(ref _previewSummary, value); }
 
-    private IReadOnlyList<PreviewItemViewModel> _previewItems = [];
+    private List<PreviewItemViewModel> _previewItems = [];
 
     public bool HasActions => _previewItems.Count > 0;
 
@@ -331,7 +331,7 @@ public sealed class MainViewModel : ObservableObject
     {
         // Adds the folder only if it isn't saved yet. AddFolder returns null on failure and leaves
         // its explanation in Rules.Message.
-        if (Rules.Find(FolderPath) is null && Rules.AddFolder(FolderPath.Trim().Trim('"'), warnIfClosed: true) is null)
+        if (Rules.Find(FolderPath) is null && Rules.AddFolder(FolderPath.Trim().Trim('"'), withCleanup: true) is null)
         {
             ErrorMessage = Rules.Message;
             return;
@@ -435,8 +435,8 @@ public sealed class MainViewModel : ObservableObject
     private void AcceptSuggestion(SuggestionViewModel suggestion)
     {
         // Adopting a suggestion for a folder with no saved settings creates those settings first,
-        // without the closed-folder warning.
-        var profile = Rules.Find(suggestion.RootFolder) ?? Rules.AddFolder(suggestion.RootFolder, warnIfClosed: false);
+        // without switching on the cleanup jobs.
+        var profile = Rules.Find(suggestion.RootFolder) ?? Rules.AddFolder(suggestion.RootFolder, withCleanup: false);
         if (profile is null)
         {
             SuggestionMessage = Rules.Message;
