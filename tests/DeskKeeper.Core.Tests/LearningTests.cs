@@ -48,6 +48,6 @@ public class LearningTests
         var plan = new CleanPlanner().CreatePlan(t.Root, profile);
         new PlanExecutor(store).Execute(plan, plan.Actions.ToList());
 
-        Assert.Empty(learning.ObserveAndSuggest(t.Root, profile, store, new ContentInspector()));
+        Assert.Empty(learning.ObserveAndSuggest(t.Root, FolderProfile.SortOnly(t.Root), store, new ContentInspector()));
     }
 }

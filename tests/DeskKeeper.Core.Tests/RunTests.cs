@@ -124,6 +124,8 @@ public class RunTests
         var (_, result) = CleanAll(t, store);
         var run = store.Load(result.RunId)!;
         store.Save(new RunSummary { Id = run.Id, RootFolder = run.RootFolder, StartedUtc = DateTime.UtcNow.AddDays(-31), Entries = run.Entries });
+        var recent = new RunSummary { Id = Guid.NewGuid().ToString("N"), RootFolder = t.Root, StartedUtc = DateTime.UtcNow.AddDays(-29) };
+        store.Save(recent);
         var bin = new ListRecycleBin();
         var log = new ActivityLog(t.At("activity.jsonl"));
 
@@ -133,6 +135,7 @@ public class RunTests
         Assert.Equal((1, 3000L), (recycled.RecycledFiles, recycled.RecycledBytes));
         Assert.EndsWith("a (1).zip", Assert.Single(bin.Paths));
         Assert.Null(store.Load(result.RunId));
+        Assert.NotNull(store.Load(recent.Id));
         var week = ActivityReport.Build(store.LoadAll(), log.LoadRecycled(DateTime.UtcNow.AddDays(-7)), DateTime.UtcNow.AddDays(-7), DateTime.UtcNow.AddMinutes(1));
         Assert.Equal(3000, week.RecycledBytes);
     }
