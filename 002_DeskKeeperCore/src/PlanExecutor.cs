@@ -28,26 +28,26 @@ public sealed class PlanExecutor(RunStore store)
         var actions = plan.Actions.Where(chosen.Contains).ToList();
         var notDone = new List<SkippedFile>();
         var quarantine = Path.Combine(Quarantine.FolderFor(plan.RootFolder), run.Id);
-        try
+        for (var i = 0; i < actions.Count; i++)
         {
-            for (var i = 0; i < actions.Count; i++)
+            var action = actions[i];
+            var done = false;
+            try
             {
-                var action = actions[i];
-                try
+                if (Do(action, plan.RootFolder, quarantine, out var destination) is { } problem) notDone.Add(new SkippedFile(action.SourcePath, problem));
+                else
                 {
-                    if (Do(action, plan.RootFolder, quarantine, out var destination) is { } problem) notDone.Add(new SkippedFile(action.SourcePath, problem));
-                    else run.Entries.Add(new RunEntry { Kind = action.Kind, Source = action.SourcePath, Destination = destination, SizeBytes = action.SizeBytes });
+                    run.Entries.Add(new RunEntry { Kind = action.Kind, Source = action.SourcePath, Destination = destination, SizeBytes = action.SizeBytes });
+                    done = true;
                 }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                {
-                    notDone.Add(new SkippedFile(action.SourcePath, ex.Message));
-                }
-                progress?.Report(new RunProgress(i + 1, actions.Count));
             }
-        }
-        finally
-        {
-            if (run.Entries.Count > 0) store.Save(run);
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                notDone.Add(new SkippedFile(action.SourcePath, ex.Message));
+            }
+            // Saved after every step, so History can put back whatever was done if the run stops here.
+            if (done) store.Save(run);
+            progress?.Report(new RunProgress(i + 1, actions.Count));
         }
 
         return new ExecutionResult(run.Id, run.DoneCount, notDone,

@@ -71,9 +71,5 @@ public sealed class RunStore
 
     public void Delete(string id) => File.Delete(FileFor(id));
 
-    private string FileFor(string id)
-    {
-        if (id.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || id.Contains("..")) throw new ArgumentException($"\"{id}\" is not a run id.");
-        return Path.Combine(_folder, id + ".json");
-    }
+    private string FileFor(string id) => Path.Combine(_folder, id + ".json");
 }
