@@ -6,9 +6,14 @@ namespace DeskKeeper.Core;
 public sealed record RecycledActivity(DateTime Utc, int Files, long Bytes);
 
 /// <summary>What retention recycled, kept in the data folder for the Overview's week, one JSON line each time.</summary>
-public sealed class ActivityLog(string? path = null)
+public sealed class ActivityLog
 {
-    private readonly string _path = path ?? Path.Combine(DeskKeeperPaths.DataFolder, "activity.jsonl");
+    private readonly string _path;
+
+    public ActivityLog(string? path = null)
+    {
+        _path = path ?? Path.Combine(DeskKeeperPaths.DataFolder, "activity.jsonl");
+    }
 
     public void RecordRecycled(RetentionResult result, DateTime utcNow)
     {

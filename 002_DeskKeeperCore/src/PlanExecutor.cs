@@ -12,8 +12,15 @@ public sealed record ExecutionResult(
 /// Carries out the ticked actions of a plan. Each one is recorded as it is done,
 /// so whatever happens part way through, what was done can be undone from History.
 /// </summary>
-public sealed class PlanExecutor(RunStore store)
+public sealed class PlanExecutor
 {
+    private readonly RunStore _store;
+
+    public PlanExecutor(RunStore store)
+    {
+        _store = store;
+    }
+
     public ExecutionResult Execute(CleanPlan plan, IReadOnlyCollection<PlannedAction> approved, IProgress<RunProgress>? progress = null)
     {
         if (SafetyGuard.Default.CheckRootFolder(plan.RootFolder) is { } blocked) throw new FolderNotAllowedException(blocked);
@@ -34,7 +41,9 @@ public sealed class PlanExecutor(RunStore store)
             var done = false;
             try
             {
-                if (Do(action, plan.RootFolder, quarantine, out var destination) is { } problem) notDone.Add(new SkippedFile(action.SourcePath, problem));
+                if (action.DuplicateGroup is { } group && KeeperGone(plan.DuplicateKeepers[group], run))
+                    notDone.Add(new SkippedFile(action.SourcePath, "The copy that was to be kept has gone or changed"));
+                else if (Do(action, plan.RootFolder, quarantine, out var destination) is { } problem) notDone.Add(new SkippedFile(action.SourcePath, problem));
                 else
                 {
                     run.Entries.Add(new RunEntry { Kind = action.Kind, Source = action.SourcePath, Destination = destination, SizeBytes = action.SizeBytes });
@@ -46,12 +55,23 @@ public sealed class PlanExecutor(RunStore store)
                 notDone.Add(new SkippedFile(action.SourcePath, ex.Message));
             }
             // Saved after every step, so History can put back whatever was done if the run stops here.
-            if (done) store.Save(run);
+            if (done) _store.Save(run);
             progress?.Report(new RunProgress(i + 1, actions.Count));
         }
 
         return new ExecutionResult(run.Id, run.DoneCount, notDone,
             run.MovedCount, run.QuarantinedCount, run.QuarantinedBytes, run.FoldersRemovedCount);
+    }
+
+    /// <summary>
+    /// Whether the copy a duplicate set keeps is no longer as the preview saw it. Rule moves run
+    /// before the extra copies (sorting runs after them), so a keeper this run moved is looked for where it went.
+    /// </summary>
+    private static bool KeeperGone(DuplicateKeeper keeper, RunSummary run)
+    {
+        var moved = run.Entries.LastOrDefault(e => e.Source.Equals(keeper.Path, StringComparison.OrdinalIgnoreCase));
+        var file = new FileInfo(moved?.Destination ?? keeper.Path);
+        return !file.Exists || file.Length != keeper.Length || file.LastWriteTimeUtc != keeper.LastWriteTimeUtc;
     }
 
     /// <summary>Does one action; returns why it was not done, or null.</summary>

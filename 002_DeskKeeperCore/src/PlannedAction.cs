@@ -36,6 +36,11 @@ public sealed record DuplicateKeeper(string Path, long Length, DateTime LastWrit
 public sealed record DuplicateSet(FileInfo Keeper, IReadOnlyList<FileInfo> ExtraCopies);
 
 /// <summary>Thrown when a folder may not be cleaned; the message is one plain sentence for the user.</summary>
-public sealed class FolderNotAllowedException(string message) : Exception(message);
+public sealed class FolderNotAllowedException : Exception
+{
+    public FolderNotAllowedException(string message) : base(message)
+    {
+    }
+}
 
 public enum Edition { Free, Pro }

@@ -20,17 +20,26 @@ public sealed record RetentionResult(int RecycledFiles, long RecycledBytes, int 
 /// Quarantine and History keep 30 days. Runs older than that have their quarantined
 /// files sent to the recycle bin and leave History.
 /// </summary>
-public sealed class RetentionService(RunStore store, IRecycleBin recycleBin)
+public sealed class RetentionService
 {
+    private readonly RunStore _store;
+    private readonly IRecycleBin _recycleBin;
+
+    public RetentionService(RunStore store, IRecycleBin recycleBin)
+    {
+        _store = store;
+        _recycleBin = recycleBin;
+    }
+
     public RetentionResult ProcessExpired(DateTime utcNow)
     {
         int files = 0, runs = 0;
         long bytes = 0;
-        foreach (var run in store.LoadAll().Where(r => utcNow - r.StartedUtc > Quarantine.KeepFor))
+        foreach (var run in _store.LoadAll().Where(r => utcNow - r.StartedUtc > Quarantine.KeepFor))
         {
             foreach (var entry in run.Entries.Where(e => e.Kind == ActionKind.Quarantine && !e.Undone && File.Exists(e.Destination)))
             {
-                recycleBin.Recycle(entry.Destination!);
+                _recycleBin.Recycle(entry.Destination!);
                 files++;
                 bytes += entry.SizeBytes;
             }
@@ -38,7 +47,7 @@ public sealed class RetentionService(RunStore store, IRecycleBin recycleBin)
             var holding = Path.Combine(Quarantine.FolderFor(run.RootFolder), run.Id);
             if (Directory.Exists(holding) && !Directory.EnumerateFiles(holding, "*", SearchOption.AllDirectories).Any())
                 Directory.Delete(holding, recursive: true);
-            store.Delete(run.Id);
+            _store.Delete(run.Id);
             runs++;
         }
         return new RetentionResult(files, bytes, runs);

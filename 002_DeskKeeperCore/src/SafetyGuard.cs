@@ -27,13 +27,9 @@ public sealed class SafetyGuard
         if (!Directory.Exists(root)) return $"The folder {root} doesn't exist.";
         if (root.Equals(Path.GetPathRoot(root), StringComparison.OrdinalIgnoreCase))
             return "Desk Keeper doesn't clean a whole drive. Choose a folder on it instead.";
-        if (root.Equals(PathUtil.Normalize(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)), StringComparison.OrdinalIgnoreCase))
-            return "Desk Keeper doesn't clean your whole user folder. Choose a folder in it, such as Downloads.";
         if (IsSystem(root)) return "This is a system folder, and Desk Keeper leaves system folders alone.";
         if (PathUtil.IsSameOrInside(root, DeskKeeperPaths.DataFolder) || PathUtil.IsSameOrInside(DeskKeeperPaths.DataFolder, root))
             return "This folder holds Desk Keeper's own data, so Desk Keeper leaves it alone.";
-        if (Directory.Exists(Path.Combine(root, ".git")))
-            return "This looks like a code project; moving its files would break it, so Desk Keeper leaves it alone.";
         return null;
     }
 

@@ -97,12 +97,13 @@ public static class Features
         return isDownloads ? null : "The Free plan tidies your Downloads folder. Desk Keeper Pro tidies any folder.";
     }
 
-    /// <summary>The profile as this edition runs it. Free only sorts loose files by type and month; the saved profile is not changed.</summary>
+    /// <summary>The profile as this edition runs it. Free only sorts loose files by type and month, where the user has sorting on; the saved profile is not changed.</summary>
     public static FolderProfile ForEdition(FolderProfile profile, Edition edition)
     {
         if (edition == Edition.Pro) return profile;
         var free = FolderProfile.SortOnly(profile.Path);
         free.Name = profile.Name;
+        free.SortLooseFiles = profile.SortLooseFiles;
         return free;
     }
 }

@@ -4,12 +4,19 @@ namespace DeskKeeper.Core;
 public sealed record UndoResult(int RestoredCount, int RenamedCount, bool NothingToUndo, IReadOnlyList<RunEntry> Problems);
 
 /// <summary>Puts back what a run did: files to where they were, removed folders made again.</summary>
-public sealed class UndoService(RunStore store)
+public sealed class UndoService
 {
+    private readonly RunStore _store;
+
+    public UndoService(RunStore store)
+    {
+        _store = store;
+    }
+
     /// <exception cref="ArgumentException">No run with this id is in History.</exception>
     public UndoResult Undo(string runId)
     {
-        var run = store.Load(runId) ?? throw new ArgumentException("That clean is no longer in History, so it can't be undone.");
+        var run = _store.Load(runId) ?? throw new ArgumentException("That clean is no longer in History, so it can't be undone.");
         var pending = run.Entries.Where(e => !e.Undone).ToList();
         if (pending.Count == 0) return new UndoResult(0, 0, true, []);
 
@@ -44,7 +51,7 @@ public sealed class UndoService(RunStore store)
                 problems.Add(entry);
             }
         }
-        store.Save(run);
+        _store.Save(run);
         return new UndoResult(restored, renamed, false, problems);
     }
 }

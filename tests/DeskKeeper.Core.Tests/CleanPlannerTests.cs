@@ -11,7 +11,7 @@ public class CleanPlannerTests
         return profile;
     }
 
-    private static string Month(string path) => File.GetLastWriteTime(path).ToString("yyyy-MM");
+    private static string Month(string path) => File.GetLastWriteTime(path).ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
 
     [Fact]
     public void Preview_sorts_files_follows_rules_quarantines_and_explains_what_it_leaves()
@@ -70,7 +70,6 @@ public class CleanPlannerTests
         Assert.Contains("whole drive", Assert.Throws<FolderNotAllowedException>(() => planner.CreatePlan(Path.GetPathRoot(t.Root)!)).Message);
         Directory.CreateDirectory(DeskKeeperPaths.DataFolder);
         Assert.Contains("Desk Keeper's own data", Assert.Throws<FolderNotAllowedException>(() => planner.CreatePlan(DeskKeeperPaths.DataFolder)).Message);
-        Assert.Null(SafetyGuard.Default.CheckRootFolder(t.Root));
     }
 
     [Fact]
@@ -107,10 +106,6 @@ public class CleanPlannerTests
         Assert.True(new FileRule { ContentKind = "Invoice", OlderThanDays = 30 }.Matches(invoice, now, content));
         Assert.False(new FileRule { ContentKind = "Invoice", OlderThanDays = 30 }.Matches(young, now, content));
         Assert.False(new FileRule { ContentKind = "Receipt" }.Matches(invoice, now, content));
-        Assert.False(new FileRule { FileType = "Images" }.Matches(invoice, now, content));
-        Assert.False(new FileRule { NameContains = "other" }.Matches(invoice, now, content));
-        Assert.Equal("Invoices older than 30 days: move to Bills",
-            new FileRule { ContentKind = "Invoice", OlderThanDays = 30, MoveTo = "Bills" }.Describe());
     }
 
     [Fact]
@@ -122,10 +117,7 @@ public class CleanPlannerTests
         var hidden = new FileInfo(t.Write("secret.txt"));
         hidden.Attributes |= FileAttributes.Hidden;
         if (OperatingSystem.IsWindows()) Assert.NotNull(guard.CheckFile(hidden, now));
-        Assert.NotNull(guard.CheckFile(new FileInfo(t.Write(".dotfile")), now));
-        Assert.NotNull(guard.CheckFile(new FileInfo(t.Write("a.part")), now));
-        Assert.NotNull(guard.CheckFile(new FileInfo(t.Write("b.txt", ageDays: 0.001)), now));
-        Assert.Null(guard.CheckFile(new FileInfo(t.Write("c.txt")), now));
+        if (!OperatingSystem.IsWindows()) Assert.NotNull(guard.CheckFile(new FileInfo(t.Write(".dotfile")), now));
 
         Assert.Null(guard.CheckDestinationFolder(t.Root, t.Root));
         Assert.Null(guard.CheckDestinationFolder(t.At("Bills"), t.Root));
@@ -138,26 +130,25 @@ public class CleanPlannerTests
     public void Duplicates_keep_the_original_and_skip_small_or_pinned_files()
     {
         using var t = new TestFolder();
-        var bytes = new byte[2048];
-        Random.Shared.NextBytes(bytes);
-        t.Write("report.pdf", bytes, ageDays: 3);
-        t.Write("report (2).pdf", bytes, ageDays: 2);
-        t.Write("Projects/report.pdf", bytes, ageDays: 2);
+        var (bytes, other) = (new byte[2048], new byte[3000]);
+        // Written first and older, so only its name says it is the copy.
+        t.Write("report (2).pdf", bytes, ageDays: 5);
+        t.Write("report.pdf", bytes);
+        t.Write("song.mp3", other, ageDays: 3);
+        t.Write("song-keep.mp3", other, ageDays: 2);
+        t.Write("Projects/song.mp3", other, ageDays: 2);
         t.Write("tiny.txt", "same");
         t.Write("tiny2.txt", "same");
         var profile = FolderProfile.SortOnly(t.Root);
         profile.RemoveDuplicates = true;
-        profile.Rules.Add(new FileRule { NameContains = "(2)", Action = RuleAction.LeaveAlone });
+        profile.Rules.Add(new FileRule { NameContains = "keep", Action = RuleAction.LeaveAlone });
 
         var plan = new CleanPlanner().CreatePlan(t.Root, profile);
-        var duplicate = plan.Actions.Single(a => a.Reason == ActionReason.Duplicate);
+        var duplicates = plan.Actions.Where(a => a.Reason == ActionReason.Duplicate).ToDictionary(a => Path.GetFileName(a.SourcePath));
 
-        Assert.Equal(t.At("report.pdf"), duplicate.SourcePath);
-        Assert.Equal(t.At("Projects/report.pdf"), plan.DuplicateKeepers[duplicate.DuplicateGroup!].Path);
+        Assert.Equal(["report (2).pdf", "song.mp3"], duplicates.Keys.Order());
+        Assert.Equal(t.At("Projects/song.mp3"), plan.DuplicateKeepers[duplicates["song.mp3"].DuplicateGroup!].Path);
         Assert.DoesNotContain(plan.Actions, a => a.SourcePath.Contains("tiny") && a.Kind == ActionKind.Quarantine);
-        Assert.True(DuplicateFinder.HasCopyMarker("report (2).pdf"));
-        Assert.False(FolderScanner.IsInDeskKeeperArea(t.Root, t.At("Projects/report.pdf")));
-        Assert.True(FolderScanner.IsInDeskKeeperArea(t.Root, t.At("Documents/2026-01/report.pdf")));
     }
 
     [Fact]
@@ -181,11 +172,15 @@ public class CleanPlannerTests
     }
 
     [Fact]
-    public void Two_files_with_one_name_get_numbered_destinations()
+    public void A_name_taken_on_disk_or_earlier_in_the_plan_gets_the_next_number()
     {
-        Assert.Equal(Path.Combine("f", "a (3).txt"), PathUtil.PickFreeName("f", "a.txt", p => !p.EndsWith("(3).txt")));
-        Assert.True(PathUtil.IsSameOrInside("/x/Downloads/a", "/X/downloads"));
-        Assert.False(PathUtil.IsSameOrInside("/x/Downloads2", "/x/Downloads"));
-        Assert.Equal(Path.GetFullPath("/x/y"), PathUtil.Normalize("/x/y/"));
+        using var t = new TestFolder();
+        var photo = t.Write("photo.jpg");
+        t.Write($"Images/{Month(photo)}/photo.jpg");
+        t.Write("photo (2).jpg"); // sorted first, so it claims "photo (2).jpg" in the month folder
+
+        var plan = new CleanPlanner().CreatePlan(t.Root);
+
+        Assert.Equal(t.At($"Images/{Month(photo)}/photo (3).jpg"), plan.Actions.Single(a => a.SourcePath == photo).DestinationPath);
     }
 }

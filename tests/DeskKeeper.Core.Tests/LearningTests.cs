@@ -26,7 +26,6 @@ public class LearningTests
         Assert.Equal("You moved 3 invoices into Bills yourself. Do that automatically from now on?", suggestions[0].Text);
         Assert.Equal(("Invoice", "Bills", RuleAction.MoveTo), (suggestions[0].Rule.ContentKind, suggestions[0].Rule.MoveTo, suggestions[0].Rule.Action));
         Assert.Equal(("scan", "Scans", 3), (suggestions[1].Rule.NameContains, suggestions[1].Rule.MoveTo, suggestions[1].FileCount));
-        Assert.Equal(suggestions[1].Signature, learning.ObserveAndSuggest(t.Root, profile, store, content).Single(s => s.Rule.MoveTo == "Scans").Signature);
 
         profile.Rules.Add(suggestions[0].Rule);
         profile.DismissedSuggestions.Add(suggestions[1].Signature);

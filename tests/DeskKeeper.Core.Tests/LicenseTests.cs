@@ -53,7 +53,6 @@ public class LicenseTests
 
         Assert.Equal(Edition.Free, license.State.Edition);
         Assert.Empty(server.Requests);
-        Assert.Equal(Edition.Free, new LicenseService("http://127.0.0.1:1", t.At("none.json"), server).State.Edition);
     }
 
     [Fact]

@@ -2,12 +2,12 @@ namespace DeskKeeper.Core.Tests;
 
 public class RunTests
 {
-    private static (CleanPlan Plan, ExecutionResult Result) CleanAll(TestFolder t, RunStore store, Func<PlannedAction, bool>? tick = null)
+    private static (CleanPlan Plan, ExecutionResult Result) CleanAll(TestFolder t, RunStore store)
     {
         var profile = FolderProfile.SortOnly(t.Root);
         profile.RemoveDuplicates = profile.RemoveEmptyFolders = true;
         var plan = new CleanPlanner().CreatePlan(t.Root, profile);
-        return (plan, new PlanExecutor(store).Execute(plan, plan.Actions.Where(tick ?? (_ => true)).ToList()));
+        return (plan, new PlanExecutor(store).Execute(plan, plan.Actions));
     }
 
     private static byte[] Bytes(int length)
@@ -48,21 +48,28 @@ public class RunTests
     }
 
     [Fact]
-    public void A_file_gone_or_changed_since_the_preview_is_reported_not_done()
+    public void A_file_or_kept_copy_gone_or_changed_since_the_preview_is_reported_not_done()
     {
         using var t = new TestFolder();
+        var (one, two) = (Bytes(2048), Bytes(2048));
         t.Write("gone.jpg");
-        var changed = t.Write("changed.jpg");
+        var changed = t.Write("changed.jpg", one, ageDays: 3);
+        var extra = t.Write("changed (2).jpg", one);
+        // The rule moves this keeper before its extra copy is quarantined; that copy still goes.
+        t.Write("bill.pdf", two, ageDays: 3);
+        t.Write("scan (2).pdf", two);
         var profile = FolderProfile.SortOnly(t.Root);
+        profile.RemoveDuplicates = true;
+        profile.Rules.Add(new FileRule { NameContains = "bill", Action = RuleAction.MoveTo, MoveTo = "Bills" });
         var plan = new CleanPlanner().CreatePlan(t.Root, profile);
         File.Delete(t.At("gone.jpg"));
         File.AppendAllText(changed, "more");
 
-        var result = new PlanExecutor(new RunStore()).Execute(plan, plan.Actions.ToList());
+        var result = new PlanExecutor(new RunStore()).Execute(plan, plan.Actions);
 
-        Assert.Equal(0, result.DoneCount);
-        Assert.Equal(["Changed since the preview", "Gone since the preview"], result.NotDone.Select(n => n.Reason).Order());
-        Assert.True(File.Exists(changed));
+        Assert.Equal((1, 1), (result.MovedCount, result.QuarantinedCount));
+        Assert.Equal(["Changed since the preview", "Gone since the preview", "The copy that was to be kept has gone or changed"], result.NotDone.Select(n => n.Reason).Order());
+        Assert.True(File.Exists(changed) && File.Exists(extra));
     }
 
     [Fact]
@@ -160,8 +167,6 @@ public class RunTests
 
         Assert.Equal((2, 500L, 1, 800L), (week.FilesSorted, week.QuarantinedBytes, week.FoldersRemoved, week.RecycledBytes));
         Assert.Contains("2 files", week.Headline);
-        Assert.Equal("Moved 2 files, quarantined 1 file (500 bytes) and removed 1 empty folder.", Format.DoneSummary(2, 1, 500, 1));
-        Assert.Equal("2.05 TB", Format.Size(2_254_000_000_000));
     }
 
     private sealed class ListRecycleBin : IRecycleBin

@@ -47,8 +47,9 @@ public class SettingsTests
     public void Every_example_parses_and_unreadable_lines_give_no_rule()
     {
         Assert.All(InstructionParser.Examples, e => Assert.True(InstructionParser.Parse(e).Understood, e));
-        Assert.Null(InstructionParser.Parse("please tidy up").Rule);
-        Assert.Contains("Move", InstructionParser.Parse("please tidy up").Message);
+        var unreadable = InstructionParser.Parse("please tidy up");
+        Assert.Null(unreadable.Rule);
+        Assert.Contains("Move", unreadable.Message);
         Assert.Null(InstructionParser.Parse("move the blue things to Stuff").Rule);
     }
 
@@ -58,7 +59,7 @@ public class SettingsTests
         var now = new DateTime(2026, 3, 4, 12, 0, 0, DateTimeKind.Local).ToUniversalTime(); // a Wednesday
         Assert.Null(new FolderSchedule().NextRunLocal(now));
 
-        var daily = new FolderSchedule { Frequency = ScheduleFrequency.Daily, Hour = 9 };
+        var daily = new FolderSchedule { Frequency = ScheduleFrequency.Daily, Hour = 9, LastRunUtc = now.AddDays(-3) };
         daily.Restart(now);
         Assert.Equal(new DateTime(2026, 3, 5, 9, 0, 0), daily.NextRunLocal(now));
         daily.LastRunUtc = new DateTime(2026, 3, 6, 9, 0, 0, DateTimeKind.Local).ToUniversalTime();
@@ -89,5 +90,7 @@ public class SettingsTests
         Assert.Single(profile.Rules);
         Assert.Same(profile, Features.ForEdition(profile, Edition.Pro));
         Assert.Equal("Follows 1 rule; sorts loose files by type and month, documents by kind; quarantines duplicates.", profile.DescribeJobs());
+        profile.SortLooseFiles = false;
+        Assert.False(Features.ForEdition(profile, Edition.Free).SortLooseFiles);
     }
 }

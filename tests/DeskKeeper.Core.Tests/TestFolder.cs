@@ -31,7 +31,7 @@ public sealed class TestFolder : IDisposable
         return path;
     }
 
-    public string At(string relative) => System.IO.Path.Combine(Root, relative);
+    public string At(string relative) => Path.GetFullPath(Path.Combine(Root, relative));
 
     public const string Invoice = "INVOICE\nInvoice number: 2291\nBill to: Jane Doe\nInvoice date: 3 March\nAmount due: 120 EUR\n";
 

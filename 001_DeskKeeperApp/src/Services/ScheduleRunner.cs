@@ -10,10 +10,20 @@ namespace DeskKeeper.App.Services;
 /// gets the preview ready and says so; an automatic one plans and applies in the
 /// background, within what the edition allows, and reports the result.
 /// </summary>
-public sealed class ScheduleRunner(MainViewModel main, INotifier notifier, Action showMainWindow)
+public sealed class ScheduleRunner
 {
+    private readonly MainViewModel _main;
+    private readonly INotifier _notifier;
+    private readonly Action _showMainWindow;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMinutes(1) };
     private bool _running;
+
+    public ScheduleRunner(MainViewModel main, INotifier notifier, Action showMainWindow)
+    {
+        _main = main;
+        _notifier = notifier;
+        _showMainWindow = showMainWindow;
+    }
 
     public void Start()
     {
@@ -29,16 +39,22 @@ public sealed class ScheduleRunner(MainViewModel main, INotifier notifier, Actio
         _running = true;
         try
         {
-            foreach (var folder in main.Rules.Folders.ToList())
+            foreach (var folder in _main.Rules.Folders.ToList())
             {
                 if (folder.Model.Schedule.NextRunLocal(DateTime.UtcNow) is not { } due || due > DateTime.Now) continue;
-                folder.MarkScheduledRun(DateTime.UtcNow);
                 if (folder.Model.Schedule.Mode == ScheduleMode.Preview)
                 {
-                    main.CleanFolder(folder.Path);
-                    notifier.Notify($"Time to tidy {folder.Name}", "The preview is being made. Click to look at it and choose what to do.", showMainWindow);
+                    // Waits, unmarked, while a clean is under way or a preview awaits the user; a later tick tries again.
+                    if (_main.IsBusy || _main.IsPreview) continue;
+                    folder.MarkScheduledRun(DateTime.UtcNow);
+                    _main.CleanFolder(folder.Path);
+                    _notifier.Notify($"Time to tidy {folder.Name}", "The preview is being made. Click to look at it and choose what to do.", _showMainWindow);
                 }
-                else await CleanAutomaticallyAsync(folder);
+                else
+                {
+                    folder.MarkScheduledRun(DateTime.UtcNow);
+                    await CleanAutomaticallyAsync(folder);
+                }
             }
         }
         finally
@@ -49,10 +65,10 @@ public sealed class ScheduleRunner(MainViewModel main, INotifier notifier, Actio
 
     private async Task CleanAutomaticallyAsync(FolderViewModel folder)
     {
-        var edition = main.License.State.Edition;
+        var edition = _main.License.State.Edition;
         if (Features.FolderNotIncluded(edition, folder.Path, DeskKeeperPaths.Downloads) is { } notIncluded)
         {
-            notifier.Notify($"{folder.Name} was not tidied", notIncluded, showMainWindow);
+            _notifier.Notify($"{folder.Name} was not tidied", notIncluded, _showMainWindow);
             return;
         }
         var profile = Features.ForEdition(folder.Model, edition);
@@ -60,20 +76,20 @@ public sealed class ScheduleRunner(MainViewModel main, INotifier notifier, Actio
         {
             var result = await Task.Run(() =>
             {
-                var plan = new CleanPlanner(content: main.Content).CreatePlan(folder.Path, profile);
-                return new PlanExecutor(main.Store).Execute(plan, plan.Actions);
+                var plan = new CleanPlanner(content: _main.Content).CreatePlan(folder.Path, profile);
+                return new PlanExecutor(_main.Store).Execute(plan, plan.Actions);
             });
-            notifier.Notify($"{folder.Name} tidied",
+            _notifier.Notify($"{folder.Name} tidied",
                 Format.DoneSummary(result.MovedCount, result.QuarantinedCount, result.QuarantinedBytes, result.FoldersRemovedCount)
-                + (result.DoneCount > 0 ? " You can undo it from History." : ""), showMainWindow);
+                + (result.DoneCount > 0 ? " You can undo it from History." : ""), _showMainWindow);
         }
         catch (Exception ex) when (ex is FolderNotAllowedException or IOException or UnauthorizedAccessException)
         {
-            notifier.Notify($"{folder.Name} was not tidied", ex.Message, showMainWindow);
+            _notifier.Notify($"{folder.Name} was not tidied", ex.Message, _showMainWindow);
         }
         finally
         {
-            main.RefreshAfterBackgroundRun();
+            _main.RefreshAfterBackgroundRun();
         }
     }
 }

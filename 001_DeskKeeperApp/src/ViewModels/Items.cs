@@ -60,9 +60,14 @@ public sealed class SuggestionViewModel
 }
 
 /// <summary>One run in the History list.</summary>
-public sealed class RunItemViewModel(RunSummary run)
+public sealed class RunItemViewModel
 {
-    public RunSummary Run { get; } = run;
+    public RunItemViewModel(RunSummary run)
+    {
+        Run = run;
+    }
+
+    public RunSummary Run { get; }
     public bool CanUndo => !Run.IsUndone;
     public string Folder => Run.RootFolder;
     public string When => Run.StartedUtc.ToLocalTime().ToString("ddd d MMM yyyy, HH:mm");

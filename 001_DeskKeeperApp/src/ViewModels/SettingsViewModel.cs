@@ -29,7 +29,10 @@ public sealed class SettingsViewModel : ObservableObject
         RemoveLicenseCommand = new RelayCommand(() =>
         {
             if (confirm("Remove the Pro key from this computer? Desk Keeper goes back to the Free plan; your folders' settings stay saved."))
+            {
                 _license.Remove();
+                LicenseMessage = null;
+            }
         }, () => IsPro);
         BuyCommand = new RelayCommand(() => OpenWebsite(ProductInfo.BuyUrl));
         CheckForUpdatesCommand = new RelayCommand(async () => UpdateStatus = await _updates.CheckAsync());
