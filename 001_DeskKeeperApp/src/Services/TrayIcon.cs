@@ -29,6 +29,7 @@ public sealed class TrayIcon : INotifier, IDisposable
             items.Add(new ToolStripSeparator());
             items.Add("Exit", null, (_, _) => exitApplication());
         };
+        // A menu with no items is never opened, so it starts with one; Opening replaces it.
         _icon.ContextMenuStrip.Items.Add("Open Desk Keeper");
         _icon.DoubleClick += (_, _) => showMainWindow();
         _icon.BalloonTipClicked += (_, _) => _onNoticeClick?.Invoke();
