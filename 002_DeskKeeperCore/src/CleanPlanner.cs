@@ -90,10 +90,10 @@ public sealed class CleanPlanner
             // changed in the last day.
             var olderThan = TimeSpan.FromDays(Math.Max(1, profile.OldInstallerDays));
             var installers = new DirectoryInfo(Path.Combine(root, "Installers"));
-            // Files under Installers pass the guard check but not the open-file check. They are
+            // Files under Installers pass the guard check and the open-file check. They are
             // joined to the loose files only for this step and are never sorted.
             var inSubfolders = installers.Exists && !FolderScanner.ShouldSkip(installers)
-                ? FolderScanner.FilesRecursive(installers, cancellationToken).Where(f => _guard.CheckFile(f, utcNow) is null)
+                ? FolderScanner.FilesRecursive(installers, cancellationToken).Where(f => _guard.CheckFile(f, utcNow) is null && !SafetyGuard.IsInUse(f.FullName))
                 : Array.Empty<FileInfo>();
             foreach (var file in loose.Concat(inSubfolders))
             {

@@ -163,7 +163,7 @@ public sealed partial class ContentInspector
         // A scanned PDF has no text at all, which is exactly when OCR earns its place.
         return text.ToString().Count(char.IsLetter) >= 40 || !UseTextRecognition
             ? text.ToString()
-            : TextRecognition.ReadPdfPages(file.FullName, MaxOcrPages) ?? "";
+            : TextRecognition.ReadPdfPages(file.FullName, MaxOcrPages) ?? text.ToString();
     }
 
     private static string Tidy(string? text)

@@ -205,14 +205,17 @@ internal static class DocumentClassifier
     private static Signal Create(DocumentKind kind, string term, int weight)
     {
         // Whole words and whole phrases only, and a phrase's own spacing is not contractual -
-        // "form  26AS" and "form 26AS" are the same thing. A `\s` per gap stops that mattering.
-        var pattern = string.Join(@"\s+", term.Split(' ').Select(Regex.Escape));
+        // "form  26AS" and "form 26AS" are the same thing. A `\s` per gap stops that mattering. A
+        // hyphen or dot in a term also takes a space, which is what a file name's hyphens and dots
+        // become, so "e-ticket" is found in "e-ticket_goa.pdf".
+        var pattern = string.Join(@"\s+", term.Split(' ').Select(w => Regex.Escape(w).Replace("-", @"[-\s]").Replace(@"\.", @"[.\s]")));
 
         // `(?<![\p{L}\p{N}])`, not `\b`: the word can end in punctuation ("invoice no"), and `\b`
         // sees no boundary between a space and one of those, so it would refuse a match it should
         // make. Requiring that no *letter or digit* sits next to it gives both directions what they
-        // need: "invoice" is found in "invoice #", and `pan` does not fire inside "expanded".
-        var regex = new Regex(@"(?<![\p{L}\p{N}])" + pattern + @"(?![\p{L}\p{N}])",
+        // need: "invoice" is found in "invoice #", and `pan` does not fire inside "expanded". A term
+        // that ends in punctuation needs no check after it: "invoice #" is found in "invoice #4711".
+        var regex = new Regex(@"(?<![\p{L}\p{N}])" + pattern + (char.IsLetterOrDigit(term[^1]) ? @"(?![\p{L}\p{N}])" : ""),
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // Each pattern is compiled once, when the Signals array is built, and is reused for every
