@@ -89,7 +89,7 @@ public sealed class CleanPlanner
             // Clamped to at least one day, so a setting of zero or less still spares installers
             // changed in the last day.
             var olderThan = TimeSpan.FromDays(Math.Max(1, profile.OldInstallerDays));
-            var installers = new DirectoryInfo(Path.Combine(root, "Installers"));
+            var installers = new DirectoryInfo(Path.Combine(root, FileCategories.Installers));
             // Files under Installers pass the guard check and the open-file check. They are
             // joined to the loose files only for this step and are never sorted.
             var inSubfolders = installers.Exists && !FolderScanner.ShouldSkip(installers)
@@ -98,7 +98,7 @@ public sealed class CleanPlanner
             foreach (var file in loose.Concat(inSubfolders))
             {
                 if (build.Handled.Contains(file.FullName)) continue;
-                if (FileCategories.ForExtension(file.Extension) != "Installers") continue;
+                if (FileCategories.ForExtension(file.Extension) != FileCategories.Installers) continue;
                 // An installer younger than the limit is kept; one exactly at the limit is
                 // quarantined.
                 if (utcNow - file.LastWriteTimeUtc < olderThan) continue;

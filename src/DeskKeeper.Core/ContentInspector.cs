@@ -277,8 +277,8 @@ public static class DeskKeeperPaths
     /// <summary>The data folder, which the DESKKEEPER_DATA environment variable
     /// overrides. Useful for moving your settings, and mainly for tests, which
     /// would otherwise write into your real data.</summary>
-    public static string DataFolder { get; } = Environment.GetEnvironmentVariable("DESKKEEPER_DATA") is { Length: > 0 } corrected
-        ? PathUtil.Normalize(corrected)
+    public static string DataFolder { get; } = Environment.GetEnvironmentVariable("DESKKEEPER_DATA") is { Length: > 0 } folder
+        ? PathUtil.Normalize(folder)
         : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeskKeeper");
 
     public static string RunsFolder => Path.Combine(DataFolder, "runs");
