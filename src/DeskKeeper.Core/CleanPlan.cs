@@ -16,8 +16,9 @@ public sealed class CleanPlan
     /// <summary>The group an action belongs to in the preview: its own <see cref="ActionReason"/> label followed by where it is going.</summary>
     public string GroupLabel(PlannedAction action)
     {
-        // Which plan slice this action came from.
-        var what = action.Reason switch
+        // Which plan slice this action came from. Actions sharing a label are shown together, so
+        // destinations inside the cleaned folder group by their relative path.
+        return action.Reason switch
         {
             ActionReason.Rule when action.Kind != ActionKind.Move => "Your rules → quarantine",
             ActionReason.Rule => $"Your rules → {RelativeDestinationFolder(action)}",
@@ -26,9 +27,6 @@ public sealed class CleanPlan
             ActionReason.OldInstaller => "Old installers → quarantine",
             _ => "Empty folders → removed",
         };
-        // Actions sharing a label are shown together, so destinations inside the cleaned folder
-        // group by their relative path.
-        return what;
     }
 
     /// <summary>The destination folder, shown relative to the cleaned folder when inside it.</summary>

@@ -22,7 +22,7 @@ public static class DocumentKinds
         [Invoice, Receipt, BankStatement, Resume, Payslip, TaxDocument, Contract, Ticket];
 
     /// <summary>The kind with this name or this folder name, or <c>null</c>.</summary>
-    public static DocumentKind? Find(string nameOrFolder) =>
+    public static DocumentKind? Find(string? nameOrFolder) =>
         string.IsNullOrWhiteSpace(nameOrFolder)
             ? null
             : All.FirstOrDefault(k =>

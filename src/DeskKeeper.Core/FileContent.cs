@@ -1,7 +1,3 @@
-using System.Text.Json;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
-
 namespace DeskKeeper.Core;
 
 /// <summary>

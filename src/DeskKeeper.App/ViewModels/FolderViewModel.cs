@@ -286,7 +286,7 @@ public sealed class FolderViewModel : ObservableObject
         // CanExecute for the up and down commands depends on position, which WPF does not see
         // change, so the buttons are asked to re-evaluate; otherwise the new top rule could still
         // offer Move up.
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
     }
 
     private void DeleteRule(RuleViewModel rule)

@@ -95,9 +95,9 @@ public sealed class MainViewModel : ObservableObject
         LoadHistory();
         // The constructor doesn't wait on these tasks. Retention, overview and licence checks run
         // while the window is already showing.
-        SendExpiredQuarantineToRecycleBinAsync();
-        Overview.RefreshAsync();
-        License.RefreshIfDueAsync();
+        _ = SendExpiredQuarantineToRecycleBinAsync();
+        _ = Overview.RefreshAsync();
+        _ = License.RefreshIfDueAsync();
     }
 
     public LicenseService License { get; }
@@ -135,7 +135,7 @@ public sealed class MainViewModel : ObservableObject
     internal void RefreshAfterBackgroundRun()
     {
         LoadHistory();
-        Overview.RefreshAsync();
+        _ = Overview.RefreshAsync();
     }
 
     public ICommand BrowseCommand { get; }
@@ -533,11 +533,9 @@ public sealed class MainViewModel : ObservableObject
                 : undo.RenamedCount > 0
                     ? $"{Format.Count(undo.RenamedCount, "file")} got a numbered name, because a new file already uses the original name."
                     : "Everything is back where it was.";
-            var problems = new List<SkippedFile>();
             // A problem is shown at its destination path when it has one, otherwise at its source.
             // A missing reason becomes an empty string.
-            problems.AddRange(undo.Problems.Select(p => new SkippedFile(p.Destination ?? p.Source!, p.Problem ?? "")));
-            ResultProblems = problems;
+            ResultProblems = undo.Problems.Select(p => new SkippedFile(p.Destination ?? p.Source, p.Problem ?? "")).ToList();
             ShowResult();
         }
         catch (ArgumentException ex)

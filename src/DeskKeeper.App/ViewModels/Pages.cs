@@ -96,7 +96,7 @@ public sealed class OverviewViewModel : ObservableObject
             // now was taken still count.
             _week = await Task.Run(() => ActivityReport.Build(
                 runs,
-                new ActivityLog(null).LoadRecycled(now.AddDays(-7)),
+                new ActivityLog().LoadRecycled(now.AddDays(-7)),
                 now.AddDays(-7),
                 now.AddMinutes(1)), cancel.Token);
             // An empty property name tells bindings that every property changed, so the headline

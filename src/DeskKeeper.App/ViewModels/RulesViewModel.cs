@@ -17,14 +17,14 @@ namespace DeskKeeper.App.ViewModels;
 public sealed class RulesViewModel : ObservableObject
 {
     private readonly SettingsStore _store;
-    private readonly Func<string, string?> _pickFolder;
+    private readonly Func<string?, string?> _pickFolder;
     private readonly Func<string, bool> _confirm;
     private FolderViewModel? _selectedFolder;
     private string? _message;
 
     public ObservableCollection<FolderViewModel> Folders { get; } = new();
 
-    public RulesViewModel(SettingsStore store, Func<string, string?> pickFolder, Func<string, bool> confirm)
+    public RulesViewModel(SettingsStore store, Func<string?, string?> pickFolder, Func<string, bool> confirm)
     {
         _store = store;
         _pickFolder = pickFolder;
@@ -52,7 +52,7 @@ public sealed class RulesViewModel : ObservableObject
 
         // [Add folder..]: the common case is "put this folder under watch", so a
         // pick alone - with the both-tools defaults - is a complete answer.
-        AddFolderCommand = new RelayCommand(() => AddFolder(_pickFolder(null!)));
+        AddFolderCommand = new RelayCommand(() => AddFolder(_pickFolder(null)));
         RemoveFolderCommand = new RelayCommand(
             p => RemoveFolder((FolderViewModel)p!),
             p => p is FolderViewModel);
@@ -83,8 +83,8 @@ public sealed class RulesViewModel : ObservableObject
     }
     public bool HasMessage => !string.IsNullOrEmpty(Message);
 
-    /// <summary>The folder picker, exposed so the Overview's drive card can reach it.</summary>
-    internal Func<string, string?> PickFolder => _pickFolder;
+    /// <summary>The folder picker, exposed so a rule's Browse button can reach it.</summary>
+    internal Func<string?, string?> PickFolder => _pickFolder;
 
     public FolderViewModel? Find(string path)
     {
